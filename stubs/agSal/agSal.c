@@ -80,11 +80,10 @@ enum { SENSOR_ATTR_COMPLEX_SAMPLE_RATE_MAX = 0, SENSOR_ATTR_MEASURABLE_FREQ_MIN 
 enum { IQ_ATTR_DELAY_MAX_SECONDS = 0, IQ_ATTR_DELAY_SECONDS, IQ_ATTR_LAST_SEQUENCE_NUMBER,
        IQ_ATTR_STATE, IQ_ATTR_USER_STREAM_ID, IQ_ATTR_XFER_SAMPLES_MAX, IQ_ATTR_XFER_BYTES_MAX,
        IQ_ATTR_NUM_SAMPLES, IQ_ATTR_SAMPLE_RATE, IQ_ATTR_CENTER_FREQUENCY, IQ_ATTR_ATTENUATION,
-       IQ_ATTR_PREAMP, IQ_ATTR_ANTENNA, IQ_ATTR_IQ_MODE, IQ_ATTR_DATA_TYPE, IQ_ATTR_NUM };
+       IQ_ATTR_PREAMP, IQ_ATTR_ANTENNA, IQ_ATTR_IQ_MODE, IQ_ATTR_DATA_TYPE };
 
 #define salSTATE_SAMPLE_LOSS        (1 << 0)
 #define salSTATE_LAST_BLOCK         (1 << 4)
-#define salCHANGE_BANDWIDTH         (1 << 0)
 #define salCHANGE_RF_REF_FREQ       (1 << 1)
 #define salCHANGE_ATTENUATION       (1 << 4)
 #define salCHANGE_ANTENNA           (1 << 7)
@@ -210,7 +209,7 @@ static unsigned lastAcquisition;
 static Connection *connection(uint32_t handle)
 {
     Connection *c = connections;
-    while (c && (handle == 0 || c->handle != handle))
+    while (c && c->handle != handle)
         c = c->next;
     return c;
 }
@@ -256,6 +255,14 @@ static void deliver(const Notice *notice)
     salEvent event = notice->event;
     if (notice->callback)
         notice->callback(&event, (int32_t)notice->workspace);
+}
+
+/* Releases the lock after a call that succeeded, then delivers its event. */
+static int32_t finish_and_deliver(const Notice *notice)
+{
+    pthread_mutex_unlock(&lock);
+    deliver(notice);
+    return SAL_ERR_NONE;
 }
 
 /* Reads the registry into *sensors; -1 when it can't be read. */
@@ -562,8 +569,7 @@ EXPORT int32_t salConnectSensor(uint32_t *sensorHandle, const char *sensorName,
             return finish(NULL, SAL_ERR_BUSY);
         memset(&notice, 0, sizeof notice);
         disconnect(holder, &notice);
-        pthread_mutex_unlock(&lock);
-        deliver(&notice);
+        finish_and_deliver(&notice);
         pthread_mutex_lock(&lock);
     }
     Connection *c = calloc(1, sizeof *c);
@@ -584,9 +590,7 @@ EXPORT int32_t salDisconnectSensor(uint32_t sensorHandle)
     if (!c)
         return finish(NULL, SAL_ERR_SENSOR_NOT_CONNECTED);
     disconnect(c, &notice);
-    finish(NULL, SAL_ERR_NONE);
-    deliver(&notice);
-    return SAL_ERR_NONE;
+    return finish_and_deliver(&notice);
 }
 
 EXPORT int32_t salValidSensorHandle(uint32_t sensorHandle)
@@ -690,9 +694,7 @@ EXPORT int32_t salIqCloseDataStream(uint32_t streamHandle)
     if (!c)
         return finish(NULL, SAL_ERR_DATA_CHANNEL_NOT_OPEN);
     close_stream(c, &notice);
-    finish(c, SAL_ERR_NONE);
-    deliver(&notice);
-    return SAL_ERR_NONE;
+    return finish_and_deliver(&notice);
 }
 
 EXPORT int32_t salIqSetParameters(uint32_t streamHandle, const salIqParameters *parameters)
@@ -731,8 +733,7 @@ EXPORT int32_t salIqStart(uint32_t streamHandle, const salIqArg *arg)
     flush(s);
     clock_gettime(CLOCK_REALTIME, &s->startTime);
     make_notice(c, EVENT_ACQUISITION_STARTED, "IQ acquisition started", &notice);
-    pthread_mutex_unlock(&lock);
-    deliver(&notice);
+    finish_and_deliver(&notice);
 
     pthread_mutex_lock(&lock);
     c = find_acquisition(id);
@@ -754,9 +755,7 @@ EXPORT int32_t salIqStop(uint32_t streamHandle)
     if (!c)
         return finish(NULL, SAL_ERR_DATA_CHANNEL_NOT_OPEN);
     end_acquisition(c, &notice);
-    finish(c, SAL_ERR_NONE);
-    deliver(&notice);
-    return SAL_ERR_NONE;
+    return finish_and_deliver(&notice);
 }
 
 /* Changes one stream parameter, at offset in salIqParameters, for the next block. */
@@ -813,30 +812,26 @@ EXPORT int32_t salIqGetAttribute(uint32_t streamHandle, int32_t attribute, void 
         return finish(NULL, SAL_ERR_DATA_CHANNEL_NOT_OPEN);
     const Stream *s = &c->stream;
     const salIqParameters *p = &s->params;
-    double real;
-    int32_t whole;
+    double *real = value;
+    int32_t *whole = value;
     switch (attribute) {
-    case IQ_ATTR_DELAY_MAX_SECONDS: real = buffer_seconds(s); break;
-    case IQ_ATTR_DELAY_SECONDS: real = s->queuedSamples ? s->queuedSamples / p->sampleRate : 0; break;
-    case IQ_ATTR_SAMPLE_RATE: real = p->sampleRate; break;
-    case IQ_ATTR_CENTER_FREQUENCY: real = p->centerFrequency; break;
-    case IQ_ATTR_ATTENUATION: real = p->attenuation; break;
-    case IQ_ATTR_LAST_SEQUENCE_NUMBER: whole = (int32_t)s->sequence; break;
-    case IQ_ATTR_STATE: whole = s->state; break;
-    case IQ_ATTR_USER_STREAM_ID: whole = (int32_t)s->userStreamId; break;
-    case IQ_ATTR_XFER_SAMPLES_MAX: whole = (int32_t)s->maxTransfer; break;
-    case IQ_ATTR_XFER_BYTES_MAX: whole = (int32_t)(s->maxTransfer * bytes_per_sample(p->dataType)); break;
-    case IQ_ATTR_NUM_SAMPLES: whole = (int32_t)p->numSamples; break;
-    case IQ_ATTR_PREAMP: whole = (int32_t)p->preamp; break;
-    case IQ_ATTR_ANTENNA: whole = (int32_t)p->antenna; break;
-    case IQ_ATTR_IQ_MODE: whole = p->iqMode; break;
-    case IQ_ATTR_DATA_TYPE: whole = p->dataType; break;
+    case IQ_ATTR_DELAY_MAX_SECONDS: *real = buffer_seconds(s); break;
+    case IQ_ATTR_DELAY_SECONDS: *real = s->queuedSamples ? s->queuedSamples / p->sampleRate : 0; break;
+    case IQ_ATTR_SAMPLE_RATE: *real = p->sampleRate; break;
+    case IQ_ATTR_CENTER_FREQUENCY: *real = p->centerFrequency; break;
+    case IQ_ATTR_ATTENUATION: *real = p->attenuation; break;
+    case IQ_ATTR_LAST_SEQUENCE_NUMBER: *whole = (int32_t)s->sequence; break;
+    case IQ_ATTR_STATE: *whole = s->state; break;
+    case IQ_ATTR_USER_STREAM_ID: *whole = (int32_t)s->userStreamId; break;
+    case IQ_ATTR_XFER_SAMPLES_MAX: *whole = (int32_t)s->maxTransfer; break;
+    case IQ_ATTR_XFER_BYTES_MAX: *whole = (int32_t)(s->maxTransfer * bytes_per_sample(p->dataType)); break;
+    case IQ_ATTR_NUM_SAMPLES: *whole = (int32_t)p->numSamples; break;
+    case IQ_ATTR_PREAMP: *whole = (int32_t)p->preamp; break;
+    case IQ_ATTR_ANTENNA: *whole = (int32_t)p->antenna; break;
+    case IQ_ATTR_IQ_MODE: *whole = p->iqMode; break;
+    case IQ_ATTR_DATA_TYPE: *whole = p->dataType; break;
     default: return finish(c, SAL_ERR_PARAM);
     }
-    if (attribute <= IQ_ATTR_DELAY_SECONDS || (attribute >= IQ_ATTR_SAMPLE_RATE && attribute <= IQ_ATTR_ATTENUATION))
-        memcpy(value, &real, sizeof real);
-    else
-        memcpy(value, &whole, sizeof whole);
     return finish(c, SAL_ERR_NONE);
 }
 
@@ -864,7 +859,5 @@ EXPORT int32_t salIqGetData(uint32_t streamHandle, salIqDataHeader *header, void
     free(b);
     if ((header->stateEventIndicator & salSTATE_LAST_BLOCK) && s->state == IQ_STATE_BLOCK_TRANSFER)
         end_acquisition(c, &notice);
-    finish(c, SAL_ERR_NONE);
-    deliver(&notice);
-    return SAL_ERR_NONE;
+    return finish_and_deliver(&notice);
 }
