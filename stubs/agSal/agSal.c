@@ -390,10 +390,11 @@ static int make_block(Connection *c, uint32_t n, uint32_t flags, salIqDataHeader
     header->gps.altitude = c->sensor.status.location.elevation;
     s->changes = 0;
 
-    Block *b = malloc(sizeof *b + (size_t)n * bytes_per_sample(p->dataType));
+    size_t bytes = (size_t)n * bytes_per_sample(p->dataType);
+    Block *b = malloc(sizeof *b + bytes);
     b->next = NULL;
     b->header = *header;
-    b->bytes = (size_t)n * bytes_per_sample(p->dataType);
+    b->bytes = bytes;
     for (uint32_t i = 0; i < n; i++) {
         double cycles = offset * (double)(first + i) / p->sampleRate;
         double phase = 2 * M_PI * (cycles - floor(cycles));
