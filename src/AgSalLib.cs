@@ -621,7 +621,7 @@ namespace AgSal
 
             public const int GPS_INDICATOR_LATITUDE            = 0x00000001;
             public const int GPS_INDICATOR_LONGITUDE           = 0x00000002;
-            public const int GPS_INDICATOR_ALTITUDE            = 0x00000002;
+            public const int GPS_INDICATOR_ALTITUDE            = 0x00000040;
             public const int GPS_INDICATOR_SPEED               = 0x00000004;
             public const int GPS_INDICATOR_HEADING             = 0x00000008;
             public const int GPS_INDICATOR_TRACK_ANGLE         = 0x00000010;
