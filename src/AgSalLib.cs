@@ -683,7 +683,7 @@ namespace AgSal
             public Double temperature;
             public Gps gps;
             public int pSamples;
-            private int myVar;
+            private int reserved;
 
             /// <summary>
             /// timestampSec counts whole seconds since 1970-01-01. For example, 86400 gives
