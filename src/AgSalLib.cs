@@ -367,7 +367,7 @@ namespace AgSal
             byte[] buf = new byte[len];
             // buf is allocated at 512 bytes here, and the same limit is passed as the array
             // length.
-            SalError err = salGetErrorStringRaw(salError, language, buf, 512);
+            salGetErrorStringRaw(salError, language, buf, len);
             return BytesToString(buf, 0);
         }
 
