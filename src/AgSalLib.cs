@@ -943,7 +943,7 @@ namespace AgSal
             /// 01:00 UTC, shown in local time.
             /// </summary>
             [CategoryAttribute("Status"), DescriptionAttribute("")]
-            public DateTime LastHeardFrom { get { DateTime localD = ((new DateTime(1970, 1, 1)).AddSeconds(statusStruct.lastHeardFrom)); return localD.ToLocalTime(); } }
+            public DateTime LastHeardFrom { get { return new DateTime(1970, 1, 1).AddSeconds(statusStruct.lastHeardFrom).ToLocalTime(); } }
             public SensorStatus(SensorStatusStructure sss)
             {
                 statusStruct = sss;
